@@ -190,7 +190,7 @@ public sealed class BaselineSyncService
         Dictionary<string, RemoteFileInfo> result)
     {
         // Directories returned by the listing are also descended into below.
-        var entries = await _transport.ListDirectoryAsync(currentRemoteFullPath, recursive: true, ct)
+        var entries = await _transport.ListDirectoryAsync(currentRemoteFullPath, includeHidden: true, ct)
             .ConfigureAwait(false);
 
         foreach (var entry in entries)

@@ -265,7 +265,7 @@ public sealed class FtpRemoteTransport : IRemoteTransport, IAsyncDisposable, ICo
 
     public async Task<DateTimeOffset?> GetModifiedTimeAsync(string remotePath, CancellationToken ct)
     {
-        return await SerialAsync(ct, async () =>
+        return await SerialAsync<DateTimeOffset?>(ct, async () =>
         {
             EnsureConnected();
 

@@ -130,9 +130,9 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
             var environment = new ServerEnvironment(
                 _serverOs,
                 _serverTimeOffset,
-                remotePathSeparator: '/',
-                filePermissions: string.IsNullOrWhiteSpace(FilePermissions) ? "0644" : FilePermissions,
-                directoryPermissions: string.IsNullOrWhiteSpace(DirectoryPermissions) ? "0755" : DirectoryPermissions);
+                PathSeparator: '/',
+                DefaultFilePermissions: string.IsNullOrWhiteSpace(FilePermissions) ? "0644" : FilePermissions,
+                DefaultDirPermissions: string.IsNullOrWhiteSpace(DirectoryPermissions) ? "0755" : DirectoryPermissions);
 
             return new ConnectionResult(true, null, environment);
         }).ConfigureAwait(false);
@@ -150,9 +150,9 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
             return new ServerEnvironment(
                 _serverOs,
                 _serverTimeOffset,
-                remotePathSeparator: '/',
-                filePermissions: string.IsNullOrWhiteSpace(FilePermissions) ? "0644" : FilePermissions,
-                directoryPermissions: string.IsNullOrWhiteSpace(DirectoryPermissions) ? "0755" : DirectoryPermissions);
+                PathSeparator: '/',
+                DefaultFilePermissions: string.IsNullOrWhiteSpace(FilePermissions) ? "0644" : FilePermissions,
+                DefaultDirPermissions: string.IsNullOrWhiteSpace(DirectoryPermissions) ? "0755" : DirectoryPermissions);
         }).ConfigureAwait(false);
     }
 
@@ -214,9 +214,9 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
 
                     results.Add(new RemoteFileInfo(
                         Name: entry.Name,
-                        RelativePath: entry.FullName.TrimStart('/'),
-                        Size: entry.IsDirectory ? 0L : entry.Length,
-                        LastModifiedUtc: ToUtcOffset(entry.LastWriteTimeUtc),
+                        FullPath: entry.FullName.TrimStart('/'),
+                        SizeBytes: entry.IsDirectory ? 0L : entry.Length,
+                        ModifiedTimeUtc: ToUtcOffset(entry.LastWriteTimeUtc),
                         IsDirectory: entry.IsDirectory,
                         IsHidden: isHidden));
                 }
@@ -321,10 +321,10 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
                     ? null
                     : new Progress<UploadFileProgressReport>(
                         report => progress.Report(new TransferProgress(
-                            remoteFilePath: remoteTargetFilePath,
-                            bytesTransferred: (long)report.TotalBytesUploaded,
-                            totalBytes: local.Length,
-                            bytesPerSecond: (DateTime.UtcNow - started).TotalSeconds > 0
+                            RelativePath: remoteTargetFilePath,
+                            BytesTransferred: (long)report.TotalBytesUploaded,
+                            TotalBytes: local.Length,
+                            TransferRateBytesPerSec: (DateTime.UtcNow - started).TotalSeconds > 0
                                 ? report.TotalBytesUploaded / (DateTime.UtcNow - started).TotalSeconds
                                 : 0d)));
 
@@ -414,10 +414,10 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
                         ? null
                         : new Progress<DownloadFileProgressReport>(
                             report => progress.Report(new TransferProgress(
-                                remoteFilePath: remoteFilePath,
-                                bytesTransferred: (long)report.TotalBytesDownloaded,
-                                totalBytes: Math.Max(0, remoteSize),
-                                bytesPerSecond: (DateTime.UtcNow - started).TotalSeconds > 0
+                                RelativePath: remoteFilePath,
+                                BytesTransferred: (long)report.TotalBytesDownloaded,
+                                TotalBytes: Math.Max(0, remoteSize),
+                                TransferRateBytesPerSec: (DateTime.UtcNow - started).TotalSeconds > 0
                                     ? report.TotalBytesDownloaded / (DateTime.UtcNow - started).TotalSeconds
                                     : 0d)));
 
@@ -653,7 +653,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
 
     private SftpClient BuildClient(ConnectionProfile profile)
     {
-        var port = profile.Port > 0 ? profile.Port : RemoteTransportFactory.DefaultPort(Models.ProtocolType.Sftp);
+        var port = profile.Port > 0 ? profile.Port : RemoteTransportFactory.DefaultPort(ProtocolType.Sftp);
         ConnectionInfo info;
 
         if (AuthType == AuthType.PrivateKey)

@@ -131,8 +131,8 @@ public sealed class WebDavRemoteTransport : IRemoteTransport
             _serverTimeOffset = serverTimeOffset;
 
             return new ConnectionResult(
-                IsConnected: true,
-                FailureMessage: null,
+                IsSuccess: true,
+                ErrorMessage: null,
                 Environment: new ServerEnvironment(_serverOs, _serverTimeOffset, '/', "0644", "0755"));
         }).ConfigureAwait(false);
     }
@@ -261,8 +261,8 @@ public sealed class WebDavRemoteTransport : IRemoteTransport
                     result.Add(new RemoteFileInfo(
                         Name: entry.Name,
                         FullPath: entry.HrefPath.TrimStart('/'),
-                        Length: entry.IsDirectory ? 0L : entry.Length,
-                        LastModified: ToUtcOffset(entry.LastModified),
+                        SizeBytes: entry.IsDirectory ? 0L : entry.Length,
+                        ModifiedTimeUtc: ToUtcOffset(entry.LastModified),
                         IsDirectory: entry.IsDirectory,
                         IsHidden: hidden));
                 }
