@@ -970,14 +970,15 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
         }
     }
 
-    /// <summary>Converts a Unix octal permission string ("0755" / "644") to the SFTP chmod mode word.</summary>
+    /// <summary>Converts a Unix octal permission string ("0755" / "644") to the mode SSH.NET's
+    /// ChangePermissions takes: the octal digits written as a decimal number (755).</summary>
     private static short ToModeBits(string octal)
     {
         var normalized = NormalizeChmodDigits(octal);
         if (normalized is null)
             throw new InvalidOperationException($"\"{octal}\" is not a valid 3- or 4-digit octal mode.");
 
-        return Convert.ToInt16(normalized, fromBase: 8);
+        return short.Parse(normalized, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static string? NormalizeChmodDigits(string octal)
