@@ -180,12 +180,10 @@ namespace SyncMirror.UI
         }
 
         [GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
         private bool _contentLoaded;
 
         #endregion
         [GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
         private SyncMirror.UI.SyncMirror_UI_XamlTypeInfo.XamlMetaDataProvider __appProvider;
     }
 }

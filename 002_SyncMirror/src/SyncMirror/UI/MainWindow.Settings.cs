@@ -38,7 +38,7 @@ public sealed partial class MainWindow
         SettingsIntervalBox.SelectedIndex = IndexOfOrDefault(HotListIntervalOptions, settings.HotListDefaultIntervalSeconds, 2);
         SettingsTripwireBox.SelectedIndex = IndexOfOrDefault(TripwireOptions, settings.MassDeletionThreshold, 1);
         SettingsTripwireSound.IsOn = settings.PlayTripwireSound;
-        SettingsRetentionBox.SelectedIndex = settings.EventRetentionMode == EventRetentionMode.Rolling ? 1 : 0;
+        SettingsRetentionBox.SelectedIndex = settings.EventRetentionMode == EventRetentionMode.TenMinuteAutoTrim ? 1 : 0;
         SettingsIndicatorBox.SelectedIndex = settings.HotListPipEnabled ? 0 : 1;
     }
 
@@ -63,8 +63,8 @@ public sealed partial class MainWindow
         settings.MassDeletionThreshold = PickOption(TripwireOptions, SettingsTripwireBox.SelectedIndex, 3);
         settings.PlayTripwireSound = SettingsTripwireSound.IsOn;
         settings.EventRetentionMode = SettingsRetentionBox.SelectedIndex == 1
-            ? EventRetentionMode.Rolling
-            : EventRetentionMode.Session;
+            ? EventRetentionMode.TenMinuteAutoTrim
+            : EventRetentionMode.AsymmetricFifo;
         settings.HotListPipEnabled = SettingsIndicatorBox.SelectedIndex == 0;
 
         // The overlay closes only after the save completes.

@@ -43,6 +43,7 @@ public sealed partial class MainWindow : Window
         // ViewModel find a value on their first update.
         ViewModel = new MainViewModel(Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());
         InitializeComponent();
+        Closed += OnClosed;
         // Classic {Binding} expressions in the layout resolve against the view model.
         Root.DataContext = ViewModel;
 
