@@ -191,7 +191,7 @@ public sealed class ServerSnagViewModel : ViewModelBase
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the
             // Entries.Clear and Add calls below require.
             var listing = await engine.GetTransport()
-                .ListDirectoryAsync(_currentDirectory, recursive: true, ct)
+                .ListDirectoryAsync(_currentDirectory, includeHidden: true, ct)
                 .ConfigureAwait(true);
 
             // Entries are cleared only after the listing arrives, so a failed or canceled load
@@ -312,7 +312,7 @@ public sealed class ServerSnagViewModel : ViewModelBase
             // Any successful listing is treated as proof that the path is a directory. Every
             // failure, including a timeout, falls through to file staging.
             _ = await engine.GetTransport()
-                .ListDirectoryAsync(relative, recursive: false, probeCts.Token);
+                .ListDirectoryAsync(relative, includeHidden: false, probeCts.Token);
 
             await NavigateToAsync(relative);
             PathInput = string.Empty;
