@@ -28,7 +28,7 @@ public sealed class SyncEngineTests : IAsyncDisposable
         events.HotListFileUpdated += (_, e) => _log.Enqueue($"hot:{e.RelativePath}:{e.Success}:{e.Transferred}");
     }
 
-    public async ValueTask DisposeAsync() => await _engine.DisposeAsync();
+    public async ValueTask DisposeAsync() => await _engine.StopAsync();
 
     private async Task Eventually(Func<bool> condition, string what)
     {

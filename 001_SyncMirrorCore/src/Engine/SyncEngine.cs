@@ -10,7 +10,7 @@ namespace SyncMirror.Core.Engine;
 /// The project's lists and sync settings and the global settings are read live, because the UI edits
 /// those same objects. One instance runs once: start, then stop.
 /// </summary>
-public sealed class SyncEngine : IAsyncDisposable
+public sealed class SyncEngine
 {
     private static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(200);
     private static readonly TimeSpan KeepAliveInterval = TimeSpan.FromSeconds(30);
@@ -182,8 +182,6 @@ public sealed class SyncEngine : IAsyncDisposable
 
         SetState(EngineState.Disconnected, null);
     }
-
-    public async ValueTask DisposeAsync() => await StopAsync().ConfigureAwait(false);
 
     /// <summary>
     /// Pauses the queue and the evaluation of local changes. <see cref="Timeout.InfiniteTimeSpan"/>

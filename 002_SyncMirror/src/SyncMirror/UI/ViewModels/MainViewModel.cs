@@ -474,7 +474,7 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     {
         var engine = _engine;
         _engine = null;
-        if (engine is not null) await engine.DisposeAsync().ConfigureAwait(true);
+        if (engine is not null) await engine.StopAsync().ConfigureAwait(true);
         IsSyncActive = false;
         IsSyncPaused = false;
         ConnectionStatusText = "Offline";
@@ -635,7 +635,7 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
         _streamTimer.Stop();
         var engine = _engine;
         _engine = null;
-        if (engine is not null) _ = engine.DisposeAsync().AsTask();
+        if (engine is not null) _ = engine.StopAsync();
     }
 
     // --- Cloaks and Hot List --------------------------------------------
