@@ -17,7 +17,7 @@ public sealed class PathFilterMatcherTests
     [InlineData("img", true)]
     [InlineData("img/a.png", true)]
     [InlineData("IMG/a.png", true)]
-    [InlineData("images/a.png", false)]
+    [InlineData("imgs/a.png", false)]
     public void Plain_pattern_matches_itself_and_below_but_not_a_sibling_prefix(string path, bool expected)
     {
         Assert.Equal(expected, PathFilterMatcher.MatchesAnyFilter(path, ["/img/"]));
