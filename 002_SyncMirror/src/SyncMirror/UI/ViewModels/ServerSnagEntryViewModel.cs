@@ -16,23 +16,17 @@ public sealed class ServerSnagEntryViewModel
         Action<ServerSnagEntryViewModel>? navigate,
         Action<ServerSnagEntryViewModel>? stage)
     {
+        // The path and the three flags are part of the call's shape; the row shows only its name,
+        // glyph and size, and what it does is carried by the two actions.
         Name = name;
-        RelativePath = relativePath;
         Glyph = glyph;
-        IsDirectory = isDirectory;
-        IsUp = isUp;
-        IsProtected = isProtected;
         SizeLabel = sizeLabel;
         NavigateCommand = navigate is null ? null : new RelayCommand(() => navigate(this));
         StageCommand = stage is null ? null : new RelayCommand(() => stage(this));
     }
 
     public string Name { get; }
-    public string RelativePath { get; }
     public string Glyph { get; }
-    public bool IsDirectory { get; }
-    public bool IsUp { get; }
-    public bool IsProtected { get; }
     public string SizeLabel { get; }
 
     /// <summary>
