@@ -67,20 +67,21 @@ public sealed class SyncEngineTests : IAsyncDisposable
         Assert.Equal("v1", File.ReadAllText(Remote("index.html")));
 
         WriteLocal("index.html", "v2");
-        Directory.CreateDirectory(Path.Combine(_local, "tmpdir"));
-        WriteLocal("tmpdir/a.css", "a");
-        Directory.Move(Path.Combine(_local, "tmpdir"), Path.Combine(_local, "assets"));
-        await Eventually(() => File.Exists(Remote("assets/a.css")) && File.ReadAllText(Remote("index.html")) == "v2", "second burst");
+        var outside = TestServers.TempDir();
+        Directory.CreateDirectory(Path.Combine(outside, "tree", "img"));
+        File.WriteAllText(Path.Combine(outside, "tree", "img", "a.css"), "a");
+        Directory.Move(Path.Combine(outside, "tree"), Path.Combine(_local, "assets"));
+        await Eventually(() => File.Exists(Remote("assets/img/a.css")) && File.ReadAllText(Remote("index.html")) == "v2", "second burst");
 
         File.Move(Path.Combine(_local, "index.html"), Path.Combine(_local, "home.html"));
         await Logged("deleted:index.html");
         await Logged("sent:home.html");
         Assert.False(File.Exists(Remote("index.html")));
 
-        Directory.Delete(Path.Combine(_local, "assets"), recursive: true);
-        await Eventually(() => !Directory.Exists(Remote("assets")), "remote folder deleted");
+        Directory.Delete(Path.Combine(_local, "assets", "img"), recursive: true);
+        await Eventually(() => !Directory.Exists(Remote("assets/img")), "remote subfolder deleted");
         Assert.True(File.Exists(Remote("home.html")));
-        Assert.False(_engine.HasActiveTransfers);
+        await Eventually(() => !_engine.HasActiveTransfers, "no active transfers");
     }
 
     [Fact]
@@ -88,7 +89,15 @@ public sealed class SyncEngineTests : IAsyncDisposable
     {
         _project.ServerCloak.Add("config");
         await StartIdleAsync();
-        WriteLocal("debug.log", "x");
+        using var stopLogging = new CancellationTokenSource();
+        var logging = Task.Run(async () =>
+        {
+            while (!stopLogging.IsCancellationRequested)
+            {
+                File.AppendAllText(Path.Combine(_local, "debug.log"), "x");
+                await Task.Delay(50);
+            }
+        });
         WriteLocal(".env", "x");
         WriteLocal("edit.swp", "x");
         WriteLocal("config/db.php", "x");
@@ -96,6 +105,8 @@ public sealed class SyncEngineTests : IAsyncDisposable
         WriteLocal("page.html", "x");
 
         await Logged("sent:page.html");
+        await stopLogging.CancelAsync();
+        await logging;
         await Task.Delay(500);
         Assert.Equal(["queued:Upload:page.html"], _log.Where(e => e.StartsWith("queued:")));
         Assert.Equal(["page.html"], Directory.GetFileSystemEntries(_disk).Select(Path.GetFileName).Where(n => !n!.StartsWith('.')));
@@ -134,13 +145,21 @@ public sealed class SyncEngineTests : IAsyncDisposable
     [Fact]
     public async Task Paused_engine_sends_nothing_until_resumed_and_a_timed_pause_ends_by_itself()
     {
-        await StartIdleAsync();
-        _engine.Pause(Timeout.InfiniteTimeSpan);
-        WriteLocal("held.txt", "x");
+        _project.SyncSettings.IsSyncEnabled = false;
+        await _engine.StartAsync();
+        Assert.Equal(EngineState.PausedUser, _engine.State);
+        var held = Path.Combine(_local, "held.txt");
+        _engine.SuppressLocalWatch(held, TimeSpan.FromMinutes(1));
+        WriteLocal("held.txt", "v1");
+        _engine.Retry("held.txt");
         await Task.Delay(800);
         Assert.False(File.Exists(Remote("held.txt")));
-        Assert.Equal(EngineState.PausedUser, _engine.State);
 
+        // Upload, delete and upload again of one path queued behind a busy (here: paused) worker.
+        File.Delete(held);
+        _engine.Retry("held.txt");
+        WriteLocal("held.txt", "v2");
+        _engine.Retry("held.txt");
         _engine.ResumeNow();
         await Logged("sent:held.txt");
 
@@ -149,6 +168,7 @@ public sealed class SyncEngineTests : IAsyncDisposable
         await Task.Delay(500);
         Assert.False(File.Exists(Remote("later.txt")));
         await Logged("sent:later.txt");
+        Assert.Equal("v2", File.ReadAllText(Remote("held.txt")));
     }
 
     [Fact]
@@ -185,5 +205,10 @@ public sealed class SyncEngineTests : IAsyncDisposable
         Assert.Contains("rejected the username or password", message);
         await engine.StopAsync();
         Assert.Equal(EngineState.Disconnected, engine.State);
+
+        _project.LocalRoot = Path.Combine(_local, "missing");
+        var noFolder = new SyncEngine(_project, new GlobalSettings(), "wrong-password");
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() => noFolder.StartAsync());
+        Assert.Null(noFolder.GetTransport());
     }
 }

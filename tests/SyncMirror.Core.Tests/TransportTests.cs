@@ -20,7 +20,6 @@ public sealed class TransportTests
         var local = TestServers.TempDir();
         var source = Path.Combine(local, "a.txt");
         var content = string.Concat(Enumerable.Repeat("sync mirror ", 20_000));
-        await File.WriteAllTextAsync(source, content);
         await using var transport = RemoteTransportFactory.Create(connection);
 
         var result = await transport.ConnectAsync(profile, CancellationToken.None);
@@ -31,6 +30,10 @@ public sealed class TransportTests
         await transport.CreateDirectoryRecursiveAsync("sub/deep", CancellationToken.None);
         Assert.True(Directory.Exists(disk + "/sub/deep"));
 
+        // The second upload of one path replaces the first.
+        await File.WriteAllTextAsync(source, "first");
+        await transport.UploadFileAsync(source, "sub/deep/a.txt", null, CancellationToken.None);
+        await File.WriteAllTextAsync(source, content);
         var sink = new Sink();
         await transport.UploadFileAsync(source, "sub/deep/a.txt", sink, CancellationToken.None);
         Assert.Equal(content, await File.ReadAllTextAsync(disk + "/sub/deep/a.txt"));

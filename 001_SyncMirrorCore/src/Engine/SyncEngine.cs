@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using SyncMirror.Core.Models;
 using SyncMirror.Core.Transport;
 
@@ -17,6 +18,11 @@ public sealed class SyncEngine
     private static readonly TimeSpan FirstReconnectDelay = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan MaxReconnectDelay = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan PullSuppression = TimeSpan.FromSeconds(15);
+
+    /// <summary>
+    /// Walks a folder tree; a subfolder that cannot be read is skipped (IgnoreInaccessible).
+    /// </summary>
+    private static readonly EnumerationOptions WalkOptions = new() { RecurseSubdirectories = true, AttributesToSkip = 0 };
 
     private readonly ProjectProfile _project;
     private readonly GlobalSettings _settings;
@@ -47,9 +53,11 @@ public sealed class SyncEngine
     private readonly HashSet<string> _knownDirectories = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Deletions queued but not yet started, so the tripwire can take them back.
+    /// Deletions queued but not yet started, so the tripwire can take them back. Not under
+    /// <see cref="_gate"/>: the queue adds to it while holding its own lock, and the engine calls the
+    /// queue while holding <see cref="_gate"/>, so the locks are taken in that order only.
     /// </summary>
-    private readonly Dictionary<string, QueueItem> _queuedDeletions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, QueueItem> _queuedDeletions = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Deletions held back by the tripwire until it is confirmed or dismissed.
@@ -81,7 +89,17 @@ public sealed class SyncEngine
         _queue.ItemStarted += OnItemStarted;
         _queue.ItemSucceeded += OnItemSucceeded;
         _queue.ItemFailed += OnItemFailed;
-        _debounceTimer = new Timer(_ => FlushPendingEvaluations());
+        _debounceTimer = new Timer(_ =>
+        {
+            try
+            {
+                FlushPendingEvaluations();
+            }
+            catch (Exception ex)
+            {
+                Events.RaiseNotice(new NoticeEventArgs { Message = ex.Message, IsError = true });
+            }
+        });
     }
 
     public EngineEvents Events { get; } = new();
@@ -116,13 +134,13 @@ public sealed class SyncEngine
                 _pausedUntil = sync.PausedUntilUtc;
         }
 
+        foreach (var dir in Directory.EnumerateDirectories(_project.LocalRoot, "*", WalkOptions))
+            _knownDirectories.Add(ToRelative(dir));
+
         SetState(EngineState.Connecting, null);
         _transport = RemoteTransportFactory.Create(_project.Connection);
         PermissionPolicy.SyncTransportPermissions(_transport, _project);
         var failure = await TryConnectAsync(ct).ConfigureAwait(false);
-
-        foreach (var dir in Directory.EnumerateDirectories(_project.LocalRoot, "*", SearchOption.AllDirectories))
-            _knownDirectories.Add(ToRelative(dir));
 
         _watcher = new FileSystemWatcher(_project.LocalRoot)
         {
@@ -145,7 +163,7 @@ public sealed class SyncEngine
         if (failure is not null)
             BeginReconnect(failure, immediate: false);
         else
-            UpdateState(null);
+            AfterGateChange();
     }
 
     /// <summary>
@@ -273,7 +291,7 @@ public sealed class SyncEngine
         // A folder's own change event only says that its contents changed.
         if (isChange && Directory.Exists(fullPath)) return;
         var relative = ToRelative(fullPath);
-        if (relative.Length == 0) return;
+        if (relative.Length == 0 || IsSkipped(relative)) return;
 
         lock (_gate)
         {
@@ -347,10 +365,30 @@ public sealed class SyncEngine
             var full = ToFull(relative);
             if (Directory.Exists(full))
             {
-                lock (_gate) _knownDirectories.Add(relative);
-                foreach (var file in Directory.EnumerateFiles(full, "*", SearchOption.AllDirectories))
+                FileSystemInfo[] entries;
+                try
                 {
+                    entries = [.. new DirectoryInfo(full).EnumerateFileSystemInfos("*", WalkOptions)];
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    // Gone again since the event: a deletion; still there but unreadable: skipped.
+                    if (!Directory.Exists(full) && _project.SyncSettings.MirrorDeletions)
+                        deletions.Add(new QueueItem { RelativePath = relative, Operation = TransferOperation.Delete, RequiresCycle = requiresCycle });
+                    continue;
+                }
+
+                lock (_gate) _knownDirectories.Add(relative);
+                foreach (var entry in entries)
+                {
+                    var file = entry.FullName;
                     var fileRelative = ToRelative(file);
+                    if (entry is DirectoryInfo)
+                    {
+                        lock (_gate) _knownDirectories.Add(fileRelative);
+                        continue;
+                    }
+
                     bool suppressed;
                     lock (_gate) suppressed = IsSuppressed(file);
                     if (!suppressed && !IsSkipped(fileRelative))
@@ -439,6 +477,9 @@ public sealed class SyncEngine
             return;
         }
 
+        // Made again locally since the deletion was queued: its upload stands, the deletion is dropped.
+        if (Path.Exists(ToFull(item.RelativePath))) return;
+
         bool isDirectory;
         lock (_gate) isDirectory = _knownDirectories.Remove(item.RelativePath);
         if (isDirectory)
@@ -450,16 +491,14 @@ public sealed class SyncEngine
     private void OnItemQueued(QueueItem item)
     {
         if (item.Operation == TransferOperation.Delete)
-        {
-            lock (_gate) _queuedDeletions[item.RelativePath] = item;
-        }
+            _queuedDeletions[item.RelativePath] = item;
 
         Events.RaiseItemQueued(new QueueEventArgs { RelativePath = item.RelativePath, Operation = item.Operation });
     }
 
     private void OnItemStarted(QueueItem item)
     {
-        lock (_gate) _queuedDeletions.Remove(item.RelativePath);
+        _queuedDeletions.TryRemove(item.RelativePath, out _);
         Interlocked.Increment(ref _activeTransfers);
         UpdateState(null);
     }
@@ -467,10 +506,10 @@ public sealed class SyncEngine
     private void OnItemSucceeded(QueueItem item)
     {
         _directoryUnavailable = false;
-        if (item.Operation == TransferOperation.Delete)
-            Events.RaiseItemDeleted(new DeletedEventArgs { RelativePath = item.RelativePath });
-        else
+        if (item.Operation == TransferOperation.Upload)
             Events.RaiseItemTransferred(new TransferEventArgs { RelativePath = item.RelativePath, Operation = item.Operation });
+        else if (!Path.Exists(ToFull(item.RelativePath))) // a dropped deletion (see ProcessItemAsync) is not reported
+            Events.RaiseItemDeleted(new DeletedEventArgs { RelativePath = item.RelativePath });
         ItemDone();
     }
 

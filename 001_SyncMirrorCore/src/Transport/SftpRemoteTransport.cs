@@ -337,7 +337,8 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
                     FileOptions.SequentialScan | FileOptions.Asynchronous);
 
                 await _client!.UploadFileAsync(localStream, tempTargetPath, true, progressTarget, ct).ConfigureAwait(false);
-                await _client!.RenameFileAsync(tempTargetPath, targetPath, ct).ConfigureAwait(false);
+                // A plain SFTP rename refuses an existing target; the posix rename replaces it.
+                _client!.RenameFile(tempTargetPath, targetPath, isPosix: true);
 
                 if (_serverOs != ServerOsType.Windows)
                 {
