@@ -155,12 +155,13 @@ public sealed partial class MainWindow : Window
 
     private void OnWindowClosing(AppWindow sender, AppWindowClosingEventArgs args)
     {
-        // Exiting here means the close guard is suppressed, the close came from the tray's exit
-        // action, or close-to-tray is off. In any of those cases, running transfers stop the close
-        // and bring up a confirmation instead.
+        // Only a user's close (title-bar X, Alt+F4) raises Closing; Window.Close() does not, so the
+        // tray's exit action runs the same transfer check in ExitApplication. Exiting here means
+        // the close guard is suppressed or close-to-tray is off. In either case, running transfers
+        // stop the close and bring up a confirmation instead.
         var abortExit = _suppressExitGuard || _isClosingToTray
                         || ViewModel.Settings?.CloseToTray != true;
-        // The !_suppressExitGuard test lets the Close() issued after "Abort & Exit" go through
+        // The !_suppressExitGuard test lets a close that arrives after "Abort & Exit" go through
         // without showing the prompt a second time.
         if (abortExit && ViewModel.HasActiveTransfers && !_suppressExitGuard)
         {
@@ -192,8 +193,8 @@ public sealed partial class MainWindow : Window
         var result = await confirmDialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
         {
-            // The flag has to be set before Close(), because Close() raises Closing again and
-            // would otherwise hit the transfer check once more.
+            // The flag is set before the teardown, so a user's close arriving meanwhile does not
+            // hit the transfer check once more (Close() itself does not raise Closing).
             _suppressExitGuard = true;
             // Shutdown is awaited first so transfers are stopped before the window and view model
             // are torn down.
@@ -205,6 +206,7 @@ public sealed partial class MainWindow : Window
     private void OnClosed(object sender, WindowEventArgs args)
     {
         ViewModel.Dispose();
+        NotificationService.Unregister();
         _tray?.Dispose();
         _tray = null!;
     }
@@ -222,7 +224,16 @@ public sealed partial class MainWindow : Window
 
     private void ExitApplication()
     {
-        // This is set before Close() so OnWindowClosing quits instead of hiding to tray.
+        // Close() does not raise AppWindow.Closing, so the abort-exit guard runs here, with the
+        // window shown so its dialog can be seen.
+        if (ViewModel.HasActiveTransfers)
+        {
+            RestoreWindowFromTray();
+            _ = PromptAbortExitAsync();
+            return;
+        }
+
+        // Read by OnWindowClosing: a close from here on quits instead of hiding to the tray.
         _isClosingToTray = true;
         Close();
     }

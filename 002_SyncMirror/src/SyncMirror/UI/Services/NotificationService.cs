@@ -1,8 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
-using Windows.Data.Xml.Dom;
-using Windows.UI.Notifications;
+using Microsoft.Windows.AppNotifications;
 
 namespace SyncMirror.UI.Services;
 
@@ -26,6 +25,8 @@ public sealed class NotificationService
 
     [DllImport("user32.dll")]
     private static extern bool MessageBeep(uint uType);
+
+    private static bool _isRegistered;
 
     public NotificationService(
         DispatcherQueue dispatcher,
@@ -133,16 +134,35 @@ public sealed class NotificationService
     {
         try
         {
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
+            // The app is unpackaged: the Windows App SDK's app notifications serve it (the classic
+            // toast notifier needs an app id) once the process is registered, before its first show.
+            if (!_isRegistered)
+            {
+                AppNotificationManager.Default.Register();
+                _isRegistered = true;
+            }
+
             // Reusing the same tag and group replaces an earlier toast of that kind instead of
             // stacking a new one.
-            var toast = new ToastNotification(doc) { Tag = tag, Group = group };
-            ToastNotificationManager.CreateToastNotifier().Show(toast);
+            var toast = new AppNotification(xml) { Tag = tag, Group = group };
+            AppNotificationManager.Default.Show(toast);
         }
         catch (Exception)
         {
             // Toast delivery is best-effort across all Windows versions.
+        }
+    }
+
+    /// <summary>On exit, as the Windows App SDK asks of a registered process.</summary>
+    public static void Unregister()
+    {
+        try
+        {
+            if (_isRegistered) AppNotificationManager.Default.Unregister();
+        }
+        catch (Exception)
+        {
+            // Best-effort, like the shows.
         }
     }
 }

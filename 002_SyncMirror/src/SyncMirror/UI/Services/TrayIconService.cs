@@ -107,9 +107,9 @@ public sealed partial class TrayIconService : IDisposable
         items.Items.Add(new PopupMenuItem(menu.ProjectName, (_, _) => OnUi(ShowWindowAction)));
         items.Items.Add(new PopupMenuSeparator());
         items.Items.Add(new PopupMenuItem("Open Sync Mirror", (_, _) => OnUi(ShowWindowAction)));
-        items.Items.Add(new PopupMenuItem("Ducks in a Row", (_, _) => OnUi(OpenDucksAction)));
-        items.Items.Add(new PopupMenuItem("Server Snag", (_, _) => OnUi(OpenServerSnagAction)));
-        items.Items.Add(new PopupMenuItem("Settings", (_, _) => OnUi(OpenSettingsAction)));
+        items.Items.Add(new PopupMenuItem("Ducks in a Row", (_, _) => ShowThen(OpenDucksAction)));
+        items.Items.Add(new PopupMenuItem("Server Snag", (_, _) => ShowThen(OpenServerSnagAction)));
+        items.Items.Add(new PopupMenuItem("Settings", (_, _) => ShowThen(OpenSettingsAction)));
         items.Items.Add(new PopupMenuSeparator());
         items.Items.Add(new PopupMenuItem("Pause 5 minutes", (_, _) => OnUi(Pause5Action)) { Enabled = menu.SyncActive });
         items.Items.Add(new PopupMenuItem("Pause 15 minutes", (_, _) => OnUi(Pause15Action)) { Enabled = menu.SyncActive });
@@ -122,6 +122,15 @@ public sealed partial class TrayIconService : IDisposable
     private void OnUi(Action? action)
     {
         if (action is not null) _window.DispatcherQueue.TryEnqueue(() => action());
+    }
+
+    /// <summary>
+    /// For the items that open an overlay: the window hidden in the tray is shown first.
+    /// </summary>
+    private void ShowThen(Action? action)
+    {
+        RestoreWindow();
+        OnUi(action);
     }
 
     [LibraryImport("user32.dll", EntryPoint = "LoadImageW", StringMarshalling = StringMarshalling.Utf16)]

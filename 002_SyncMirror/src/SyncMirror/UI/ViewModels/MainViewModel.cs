@@ -475,6 +475,8 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
         var engine = _engine;
         _engine = null;
         if (engine is not null) await engine.StopAsync().ConfigureAwait(true);
+        // The stopped engine's held deletions went with it; its overlay would act on nothing.
+        IsTripwireOverlayOpen = false;
         IsSyncActive = false;
         IsSyncPaused = false;
         ConnectionStatusText = "Offline";
