@@ -39,6 +39,9 @@ public sealed class BaselineSyncServiceTests
         Write(disk, "same.txt", recent);
         Write(disk, "uploads/photo.jpg", recent);
         Write(disk, "wp-config.php", recent);
+        Write(disk, ".htaccess", recent);
+        Write(disk, "notes.tmp", recent);
+        Write(disk, ".git/config", recent);
         var project = new ProjectProfile { LocalRoot = local, RemoteRoot = profile.RemoteRoot, Connection = connection };
         var service = new BaselineSyncService(transport, project, serverEnvironment: null!, localCloak: ["*.log"], serverCloak: ["uploads", "wp-config.php"]);
 

@@ -60,7 +60,7 @@ public sealed class ProfileStorageServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Corrupt_file_loads_as_zero_state()
+    public async Task Corrupt_file_loads_as_zero_state_and_a_locked_one_fails_the_load()
     {
         Directory.CreateDirectory(_dir);
         var storage = new ProfileStorageService(_dir);
@@ -69,5 +69,10 @@ public sealed class ProfileStorageServiceTests : IDisposable
         var config = await storage.LoadAsync();
 
         Assert.Empty(config.Projects);
+
+        using (new FileStream(storage.ConfigFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            await Assert.ThrowsAsync<IOException>(() => storage.LoadAsync());
+        }
     }
 }

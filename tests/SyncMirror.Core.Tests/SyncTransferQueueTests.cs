@@ -82,6 +82,22 @@ public sealed class SyncTransferQueueTests
     }
 
     [Fact]
+    public async Task Dispose_while_an_item_runs_ends_the_worker_without_a_fault()
+    {
+        var started = new TaskCompletionSource();
+        var finish = new TaskCompletionSource();
+        var queue = new SyncTransferQueue { ItemProcessor = async (_, _) => { started.SetResult(); await finish.Task; } };
+        queue.Enqueue(Up("slow"));
+        var worker = queue.RunAsync(CancellationToken.None);
+        await started.Task;
+
+        queue.Dispose();
+        finish.SetResult();
+
+        await worker.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public async Task Failed_items_raise_ItemFailed_and_are_dropped_and_a_missing_processor_fails_items()
     {
         var failures = new ConcurrentQueue<string>();

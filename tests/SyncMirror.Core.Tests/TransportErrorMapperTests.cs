@@ -16,6 +16,8 @@ public sealed class TransportErrorMapperTests
             TransportErrorMapper.ToFriendlyMessage(new FtpCommandException("550", "no"), "Delete", "x"));
         Assert.Contains("disk is full",
             TransportErrorMapper.ToFriendlyMessage(new StorageQuotaExceededException("full"), "Upload", "x"));
+        Assert.Contains("disk is full",
+            TransportErrorMapper.ToFriendlyMessage(new FtpCommandException("452", "Insufficient storage space"), "Upload", "x"));
     }
 
     [Fact]

@@ -37,7 +37,8 @@ public sealed class TransportTests
         var sink = new Sink();
         await transport.UploadFileAsync(source, "sub/deep/a.txt", sink, CancellationToken.None);
         Assert.Equal(content, await File.ReadAllTextAsync(disk + "/sub/deep/a.txt"));
-        Assert.Contains(sink.Reports, r => r.BytesTransferred == content.Length);
+        // Progress<T> posts its reports to the thread pool, so the last one may come after the upload.
+        Assert.True(SpinWait.SpinUntil(() => { lock (sink.Reports) return sink.Reports.Exists(r => r.BytesTransferred == content.Length); }, 5000));
 
         var listing = await transport.ListDirectoryAsync("sub/deep", includeHidden: true, CancellationToken.None);
         var entry = Assert.Single(listing);
@@ -77,7 +78,78 @@ public sealed class TransportTests
 
         Assert.True(await transport.DeleteDirectoryAsync("sub", recursive: true, CancellationToken.None));
         Assert.False(Directory.Exists(disk + "/sub"));
+
+        // A deleted folder is made again for the next upload into it.
+        await transport.UploadFileAsync(source, "sub/deep/a.txt", null, CancellationToken.None);
+        Assert.True(File.Exists(disk + "/sub/deep/a.txt"));
         await transport.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task Ftps_without_a_port_uses_21_and_converts_times_of_a_server_clock_20_hours_ahead()
+    {
+        var (connection, profile, disk) = TestServers.NewRoot("ftps");
+        var source = Path.Combine(TestServers.TempDir(), "a.txt");
+        await File.WriteAllTextAsync(source, "a");
+        await using var transport = RemoteTransportFactory.Create(connection);
+
+        var result = await transport.ConnectAsync(profile with { Port = 0 }, CancellationToken.None);
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        await transport.CreateDirectoryRecursiveAsync("", CancellationToken.None);
+        var environment = await transport.DetectEnvironmentAsync(CancellationToken.None);
+        Assert.InRange(environment.ServerTimeOffset, TimeSpan.FromHours(19.9), TimeSpan.FromHours(20.1));
+
+        await transport.UploadFileAsync(source, "sub/a.txt", null, CancellationToken.None);
+        Assert.True(File.Exists(disk + "/sub/a.txt"));
+        var listed = Assert.Single(await transport.ListDirectoryAsync("sub", false, CancellationToken.None));
+        Assert.InRange(listed.ModifiedTimeUtc, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddMinutes(5));
+        var modified = await transport.GetModifiedTimeAsync("sub/a.txt", CancellationToken.None);
+        Assert.InRange(modified!.Value, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddMinutes(5));
+        // The server has no time for a folder: the unknown time is the minimum, not an exception.
+        Assert.Equal(DateTimeOffset.MinValue, await transport.GetModifiedTimeAsync("sub", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Sftp_keeps_an_existing_absolute_root_outside_the_home_folder()
+    {
+        var (connection, secret, _, _) = TestServers.For("sftp");
+        var root = "/tmp/sm-root-" + Guid.NewGuid().ToString("N")[..12];
+        Directory.CreateDirectory(root);
+        File.SetUnixFileMode(root, (UnixFileMode)0x1FF);
+        var source = Path.Combine(TestServers.TempDir(), "a.txt");
+        await File.WriteAllTextAsync(source, "a");
+        await using var transport = RemoteTransportFactory.Create(connection);
+
+        var result = await transport.ConnectAsync(new ConnectionProfile(connection.Protocol, connection.Host, connection.Port, connection.Username, secret, root), CancellationToken.None);
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        await transport.UploadFileAsync(source, "a.txt", null, CancellationToken.None);
+
+        Assert.Equal(root, transport.EffectiveRemoteRoot);
+        Assert.True(File.Exists(root + "/a.txt"));
+    }
+
+    [Fact]
+    public async Task WebDav_ping_of_a_server_that_stops_answering_is_false_after_its_timeout()
+    {
+        // A server that answers the connect probe with 404 and then never answers again.
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var serving = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var buffer = new byte[65536];
+            _ = await stream.ReadAsync(buffer);
+            await stream.WriteAsync("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+            _ = await stream.ReadAsync(buffer);
+            await Task.Delay(TimeSpan.FromSeconds(30));
+        });
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        await using var transport = RemoteTransportFactory.Create(ProtocolType.WebDav);
+        var profile = new ConnectionProfile(ProtocolType.WebDav, "http://127.0.0.1", port, "u", "p", "/site");
+        Assert.True((await transport.ConnectAsync(profile, CancellationToken.None)).IsSuccess);
+
+        Assert.False(await transport.PingAsync(CancellationToken.None));
     }
 
     [Theory]

@@ -45,6 +45,8 @@ cat "$state/ssh/client_plain.pub" "$state/ssh/client_pass.pub" > "$state/ssh/aut
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
 listening 2121 || vsftpd "$here/vsftpd.conf"
+# The same on FTP's default port 21, with a server clock 20 hours ahead of UTC (local time in listings).
+listening 21 || TZ=XXX-20 vsftpd "$here/vsftpd.conf" -olisten_port=21 -ouse_localtime=YES -opasv_min_port=40101 -opasv_max_port=40200
 listening 2222 || /usr/sbin/sshd -f "$here/sshd_config"
 
 chown -R www-data:www-data "$state/dav" "$state/davlock"
@@ -54,8 +56,8 @@ a2enmod -q dav dav_fs auth_basic >/dev/null
 a2ensite -q syncmirror-test >/dev/null
 if listening 8088; then apache2ctl graceful; else apache2ctl start; fi
 
-for port in 2121 2222 8088; do
+for port in 2121 21 2222 8088; do
     for _ in $(seq 50); do listening "$port" && break; sleep 0.2; done
     listening "$port" || { echo "test server on port $port did not start" >&2; exit 1; }
 done
-echo "test servers up: ftp/ftps 2121, sftp 2222, webdav 8088 (user $user)"
+echo "test servers up: ftp/ftps 2121 and 21 (clock +20 h), sftp 2222, webdav 8088 (user $user)"

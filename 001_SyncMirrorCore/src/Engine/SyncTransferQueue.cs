@@ -93,7 +93,15 @@ public sealed class SyncTransferQueue : IDisposable
             // The semaphore holds at most one permit, so several enqueues before the worker wakes
             // collapse into a single wake-up. The worker then keeps draining by re-arming the
             // permit itself after each dequeue.
-            await _wakeSignal.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await _wakeSignal.WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose ran while an item was being processed: the queue is stopped, not faulted.
+                break;
+            }
 
             QueueItem? item;
             lock (_gate)

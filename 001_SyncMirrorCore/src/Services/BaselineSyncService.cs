@@ -207,6 +207,8 @@ public sealed class BaselineSyncService
                 if (PathFilterMatcher.IsServerProtected(normalized, _serverCloak) ||
                     PathFilterMatcher.IsServerProtected(relPath, _serverCloak))
                     continue;
+                if (entry.Name.Equals(".git", StringComparison.OrdinalIgnoreCase))
+                    continue; // The local scan never descends into .git either
                 // The path is given a leading slash before it is listed again.
                 var nextPath = entry.FullPath.StartsWith('/') ? entry.FullPath : $"/{entry.FullPath}";
                 await ScanRemoteDirectoryAsync(nextPath, ct, result).ConfigureAwait(false);
@@ -219,6 +221,12 @@ public sealed class BaselineSyncService
                 // Skip server-protected files
                 if (normalized.Length == 0 ||
                     PathFilterMatcher.IsServerProtected(normalized, _serverCloak))
+                    continue;
+                // Names the local scan never syncs are skipped here too, or they would be reported
+                // missing locally on every run.
+                var fileName = entry.Name;
+                if (fileName.StartsWith('.') || fileName.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase) ||
+                    new[] { ".synctmp", ".tmp", ".swp", ".git" }.Any(suffix => fileName.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)))
                     continue;
 
                 // FullPath is replaced by the relative key, so both sides hold the same path

@@ -98,8 +98,9 @@ public sealed class ProfileStorageService
             }
             catch (IOException)
             {
-                // File locked or inaccessible - return Zero-State
-                return ProfileConfiguration.CreateZeroState();
+                // File locked or inaccessible - passed on: a Zero-State here would be saved over
+                // the real file later, losing every profile.
+                throw;
             }
         }
         finally

@@ -171,9 +171,10 @@ public sealed class FtpRemoteTransport : IRemoteTransport, IAsyncDisposable, ICo
 
             return await _client.IsStillConnected(timeout: 5_000, timeoutCts.Token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is passed on, and every other failure means "not alive".
+            // The caller's cancellation is passed on, and every other failure, the ping's own
+            // timeout included, means "not alive".
             throw;
         }
         catch
@@ -713,6 +714,8 @@ public sealed class FtpRemoteTransport : IRemoteTransport, IAsyncDisposable, ICo
                     $"Cannot delete the remote directory {remotePath} — the server refused RMD{codeSuffix}: {reason} ({resolved}).");
             }
 
+            // Directories cached as created that lay in the deleted one must be created again by a later upload.
+            _provisionedDirectories.RemoveWhere(d => d.Equals(resolved, StringComparison.OrdinalIgnoreCase) || d.StartsWith(resolved + "/", StringComparison.OrdinalIgnoreCase));
             return true;
         }).ConfigureAwait(false);
     }
@@ -884,7 +887,8 @@ public sealed class FtpRemoteTransport : IRemoteTransport, IAsyncDisposable, ICo
         return protocol switch
         {
             ProtocolType.Ftp => 21,
-            ProtocolType.Ftps => 990,
+            // Explicit TLS (AUTH TLS) is negotiated on the plain FTP port.
+            ProtocolType.Ftps => 21,
             _ => 21
         };
     }
@@ -1319,18 +1323,24 @@ public sealed class FtpRemoteTransport : IRemoteTransport, IAsyncDisposable, ICo
 
     /// <summary>
     /// Treats a server-clock timestamp as lying at the measured offset from UTC and converts it to
-    /// UTC. The offset is rounded to whole minutes because DateTimeOffset only accepts whole-minute
-    /// offsets. Example: a measured offset of +1:59:40 rounds to +120 minutes, so a server time of
-    /// 14:00 becomes 12:00 UTC.
+    /// UTC. The offset is rounded to whole minutes and subtracted directly, so offsets of up to the
+    /// plausible day pass, not only the 14 hours a DateTimeOffset offset allows. Example: a measured
+    /// offset of +1:59:40 rounds to +120 minutes, so a server time of 14:00 becomes 12:00 UTC. An
+    /// unknown time (the minimum date) stays the minimum.
     /// </summary>
     private DateTimeOffset ToUtcOffset(DateTime value)
     {
+        if (value == DateTime.MinValue)
+        {
+            return DateTimeOffset.MinValue;
+        }
+
         // The kind is cleared first so that DateTimeOffset uses the explicit offset below and does
         // not apply a kind-based rule to the value.
         var unspecified = DateTime.SpecifyKind(value, DateTimeKind.Unspecified);
         var serverOffset = TimeSpan.FromMinutes(Math.Round(_serverTimeOffset.TotalMinutes));
 
-        return new DateTimeOffset(unspecified, serverOffset).ToUniversalTime();
+        return new DateTimeOffset(unspecified - serverOffset, TimeSpan.Zero);
     }
 
     private async Task<T> SerialAsync<T>(CancellationToken ct, Func<Task<T>> action)

@@ -108,13 +108,14 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
             _client = client;
 
             // Anchor the configured root under the server's working (home) directory when it is not already
-            // inside it.
+            // inside it and does not exist as given; an existing root such as "/var/www" is used as it is.
             try
             {
                 var workingDir = (_client.WorkingDirectory ?? string.Empty).TrimEnd('/');
                 if (!string.IsNullOrEmpty(workingDir)
                     && !_remoteRoot.StartsWith(workingDir + "/", StringComparison.OrdinalIgnoreCase)
-                    && !_remoteRoot.Equals(workingDir, StringComparison.OrdinalIgnoreCase))
+                    && !_remoteRoot.Equals(workingDir, StringComparison.OrdinalIgnoreCase)
+                    && (_remoteRoot == "/" || !await _client.ExistsAsync(_remoteRoot, ct).ConfigureAwait(false)))
                 {
                     _remoteRoot = workingDir + "/" + _remoteRoot.TrimStart('/');
                 }
@@ -180,7 +181,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
             await _client.GetAttributesAsync(_remoteRoot, timeoutCts.Token).ConfigureAwait(false);
             return true;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -548,6 +549,8 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
                 throw TranslateException(ex, "Cannot delete the remote directory " + remotePath, resolved);
             }
 
+            // Directories cached as created that lay in the deleted one must be created again by a later upload.
+            _provisionedDirectories.RemoveWhere(d => d.Equals(resolved, StringComparison.OrdinalIgnoreCase) || d.StartsWith(resolved + "/", StringComparison.OrdinalIgnoreCase));
             return true;
         }).ConfigureAwait(false);
     }
@@ -1006,13 +1009,18 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
 
     /// <summary>
     /// Normalizes a timestamp reported by the SFTP server into a UTC instant. The offset measured by
-    /// <see cref="MeasureServerTimeOffsetAsync"/> is removed so the canonical instant reflects the real mtime.
+    /// <see cref="MeasureServerTimeOffsetAsync"/> is subtracted directly, so any offset within the plausible day
+    /// passes (a DateTimeOffset offset stops at 14 hours) and the canonical instant reflects the real mtime. An
+    /// unknown time (the minimum date) stays the minimum.
     /// </summary>
     private DateTimeOffset ToUtcOffset(DateTime value)
     {
+        if (value == DateTime.MinValue)
+            return DateTimeOffset.MinValue;
+
         var unspecified = DateTime.SpecifyKind(value, DateTimeKind.Unspecified);
         var offset = TimeSpan.FromMinutes(System.Math.Round(_serverTimeOffset.TotalMinutes));
-        return new DateTimeOffset(unspecified, offset).ToUniversalTime();
+        return new DateTimeOffset(unspecified - offset, TimeSpan.Zero);
     }
 
     /// <summary>Runs a single SFTP operation under the per-transport gate (SftpClient is not thread-safe).</summary>

@@ -32,11 +32,11 @@ public static class TransportErrorMapper
                 string code = ftp.CompletionCode ?? string.Empty;
                 return code switch
                 {
-                    "550" or "450" or "553" or "452" => $"{prefix} — permission denied or target locked on the server.{path}",
+                    "550" or "450" or "553" => $"{prefix} — permission denied or target locked on the server.{path}",
                     "421" or "451" or "425" or "426" => $"{prefix} — the server closed the connection during transfer.{path}",
                     "500" or "502" or "501" => $"{prefix} — the server does not support a required command.{path}",
                     "530" => $"{prefix} — the server rejected the credentials.{path}",
-                    "552" or "507" => $"{prefix} — the remote disk is full or quota exceeded.{path}",
+                    "552" or "452" or "507" => $"{prefix} — the remote disk is full or quota exceeded.{path}",
                     _ => $"{prefix} — the server responded with an error ({code}).{path}",
                 };
             }

@@ -198,18 +198,19 @@ public sealed class WebDavRemoteTransport : IRemoteTransport
         {
             using CancellationTokenSource timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The ping waits a third of the request timeout: 30000 / 3 = 10000 ms. When that
-            // fires, the caller's token is not cancelled, so SendRequestAsync raises
-            // TimeoutException. The general catch below turns that into false.
+            // fires, the caller's token is not cancelled, and the general catch below turns the
+            // cancellation into false.
             timeoutCts.CancelAfter(TimeSpan.FromMilliseconds(RequestTimeoutMs / 3));
             using HttpResponseMessage response = await PropFindAsync(_remoteRoot, 0, timeoutCts.Token).ConfigureAwait(false);
             // A missing remote root still proves that the server answers and accepts the login,
             // matching the rule ConnectAsync uses.
             return response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.NotFound;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Only the caller's own cancellation propagates. A ping timeout becomes a
-            // TimeoutException, not an OperationCanceledException.
+            // Only the caller's own cancellation propagates. The ping's own timeout also cancels
+            // the token SendRequestAsync is given, so it arrives here as an
+            // OperationCanceledException and falls to the catch below.
             throw;
         }
         catch
@@ -665,6 +666,8 @@ public sealed class WebDavRemoteTransport : IRemoteTransport
                 }
 
                 using HttpResponseMessage response = await SendAsync(HttpMethod.Delete, resolved, null, ct).ConfigureAwait(false);
+                // Directories cached as created that lay in the deleted one must be created again by a later upload.
+                _provisionedDirectories.RemoveWhere(d => d.Equals(resolved, StringComparison.OrdinalIgnoreCase) || d.StartsWith(resolved + "/", StringComparison.OrdinalIgnoreCase));
                 if (response.StatusCode == HttpStatusCode.NotFound)
                 {
                     // The directory may have vanished between the probe and the DELETE. That case
