@@ -196,7 +196,8 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 
 			var diff = await diffSvc.ComputeDiffAsync().ConfigureAwait(true);
 			// Close or a newer Open cancels this token. The scan result is then dropped so it
-			// cannot overwrite the lists of a later scan, and finally still clears IsScanning.
+			// cannot overwrite the lists of a later scan, and finally clears IsScanning only when
+			// no newer scan or apply has taken over.
 			if (cancelToken.IsCancellationRequested) return;
 
 			MissingLocalFiles.Clear();
@@ -220,7 +221,7 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 			MessageText = $"Scan failed: {ex.Message}";
 		}
 		finally {
-			IsScanning = false;
+			if (!cancelToken.IsCancellationRequested || _activeCts is null) IsScanning = false;
 		}
 	}
 
@@ -360,6 +361,10 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 						IsScanning = false;
 					});
 				}
+				// Closed mid-run with nothing newer started: the run no longer counts as active.
+				else if (_activeCts is null) {
+					EnsureUiThread(() => { IsScanning = false; });
+				}
 			}
 			finally {
 				// The transport is disposed on every path out, including cancel and failure.
@@ -367,6 +372,8 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 			}
 		}
 		catch (OperationCanceledException) {
+			// A newer scan or apply that cancelled this run owns the status now.
+			if (_activeCts is not null && _activeCts.Token != cancelToken) return;
 			EnsureUiThread(() => {
 				MessageText = "Baseline sync canceled.";
 				IsProgressIndeterminate = false;
@@ -484,6 +491,9 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 				current++;
 			}
 		}
+
+		// A run cancelled by Close or a newer Open posts no result over the newer status.
+		if (ct.IsCancellationRequested) return;
 
 		EnsureUiThread(() => {
 			ProgressValue = 100.0;

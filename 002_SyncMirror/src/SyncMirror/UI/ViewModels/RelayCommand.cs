@@ -39,14 +39,10 @@ public sealed class RelayCommand<T> : ICommand
     }
 
     /// <summary>
-    /// Subscriptions are discarded, so CanExecute is only re-queried when the binding itself
-    /// decides to check again.
+    /// As for <see cref="RelayCommand"/>, CanExecuteChanged fires when RaiseCanExecuteChanged is
+    /// called, so a binding re-queries CanExecute after the predicate's state changed.
     /// </summary>
-    public event EventHandler? CanExecuteChanged
-    {
-        add { }
-        remove { }
-    }
+    public event EventHandler? CanExecuteChanged;
 
     /// <summary>
     /// A parameter of the wrong type, or null, is passed as default(T) instead of throwing.
@@ -55,4 +51,6 @@ public sealed class RelayCommand<T> : ICommand
         _canExecute?.Invoke(parameter is T value ? value : default) ?? true;
 
     public void Execute(object? parameter) => _execute(parameter is T value ? value : default);
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
