@@ -134,7 +134,7 @@ public sealed class TransportTests
         // A server that answers the connect probe with 404 and then never answers again.
         using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
-        var serving = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             using var client = await listener.AcceptTcpClientAsync();
             var stream = client.GetStream();
