@@ -26,6 +26,7 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     private readonly DpapiSecurityService _security = new();
     private readonly DispatcherQueueTimer _streamTimer;
     private ProfileConfiguration _config = ProfileConfiguration.CreateZeroState();
+    private bool _configLoaded;
     private SyncEngine? _engine;
     private ProjectProfile? _activeProject;
     private ProjectSelectorItem? _selectedProjectItem;
@@ -277,6 +278,7 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     public async Task InitializeAsync()
     {
         _config = await _storage.LoadAsync().ConfigureAwait(true);
+        _configLoaded = true;
         Settings = _config.GlobalSettings;
         OnPropertyChanged(nameof(HotListIntervalText));
         var active = _config.Projects.FirstOrDefault(p => p.Id == _config.ActiveProjectId) ?? _config.Projects.FirstOrDefault();
@@ -411,6 +413,9 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     {
         try
         {
+            // Until profiles.json has loaded, _config is the initial Zero-State: saving it would
+            // overwrite every profile in a file that could not be read at start.
+            if (!_configLoaded) throw new IOException("it could not be read at start, so it is left as it is.");
             await _storage.SaveAsync(_config).ConfigureAwait(true);
         }
         catch (Exception ex)
