@@ -8,7 +8,7 @@ ui = sys.argv[1]
 out = os.path.join(ui, "obj", "uicheck")
 os.makedirs(out, exist_ok=True)
 X = "{http://schemas.microsoft.com/winfx/2006/xaml}"
-root = ET.parse(os.path.join(ui, "src/SyncMirror/UI/MainWindow.xaml")).getroot()
+root = ET.parse(os.path.join(ui, "MainWindow.xaml")).getroot()
 fields = [f"    internal {e.tag.split('}')[-1]} {e.get(X + 'Name')} = null!;"
           for e in root.iter() if e is not root and e.get(X + "Name")]
 code = "\n".join([
