@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
     private TrayIconService _tray = null!;
     private NotificationService _notifications = null!;
     private bool _isClosingToTray;
-    // #18 — set just before the silent-abort exit so the close guard doesn't
+    // Set just before the silent-abort exit so the close guard doesn't
     // re-prompt on the app's own deliberate teardown.
     private bool _suppressExitGuard;
     // The protocol picked in the setup form's radio group; the Checked
@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // #15 — close to tray instead of quitting (only when enabled).
+        // Close to tray instead of quitting (only when enabled).
         if (ViewModel.Settings?.CloseToTray == true && !_isClosingToTray && !_suppressExitGuard)
         {
             args.Cancel = true;
