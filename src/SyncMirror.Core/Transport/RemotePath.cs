@@ -91,21 +91,21 @@ public static class RemotePath
             return string.Empty;
         }
 
-        var root1 = Normalize(effectiveRemoteRoot).Trim('/');
-        var root2 = Normalize(configuredRemoteRoot).Trim('/');
+        var effectiveRoot = Normalize(effectiveRemoteRoot).Trim('/');
+        var configuredRoot = Normalize(configuredRemoteRoot).Trim('/');
 
         // Candidate strip prefixes: effective root first (preferred), configured root
         // second only when it is non-empty and distinct so we never double-iterate.
         var candidates = new List<string>(6);
-        if (!string.IsNullOrEmpty(root1))
+        if (!string.IsNullOrEmpty(effectiveRoot))
         {
-            candidates.Add(root1);
+            candidates.Add(effectiveRoot);
         }
 
         // Duplicates are compared ignoring case, so roots differing only in case are tried once.
-        if (!string.IsNullOrEmpty(root2) && !candidates.Contains(root2, StringComparer.OrdinalIgnoreCase))
+        if (!string.IsNullOrEmpty(configuredRoot) && !candidates.Contains(configuredRoot, StringComparer.OrdinalIgnoreCase))
         {
-            candidates.Add(root2);
+            candidates.Add(configuredRoot);
         }
 
         // Also add the multi-segment trailing parts of each root as candidates,

@@ -785,11 +785,11 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
     /// </summary>
     private string ResolveRemotePath(string? remotePath)
     {
-        var p = (remotePath ?? string.Empty).Replace('\\', '/').Trim();
-        if (string.IsNullOrWhiteSpace(p) || p == "/")
+        var normalized = (remotePath ?? string.Empty).Replace('\\', '/').Trim();
+        if (string.IsNullOrWhiteSpace(normalized) || normalized == "/")
             return _remoteRoot;
 
-        var trimmed = p.Trim('/');
+        var trimmed = normalized.Trim('/');
         var rootTrim = _remoteRoot.Trim('/');
 
         // De-duplicate when the supplied path is already the full document-root path or lies beneath it.

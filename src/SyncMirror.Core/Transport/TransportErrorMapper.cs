@@ -104,8 +104,8 @@ public static class TransportErrorMapper
         }
 
         // Only the direct inner exception is appended, not deeper ones.
-        string inner = ex.InnerException is { } inner_ex
-            ? $" (Inner: [{inner_ex.GetType().Name}] {inner_ex.Message})"
+        string inner = ex.InnerException is { } innerException
+            ? $" (Inner: [{innerException.GetType().Name}] {innerException.Message})"
             : string.Empty;
         return $"Remote connection failed: [{ex.GetType().Name}] {ex.Message}{inner}";
     }
