@@ -231,7 +231,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
                 throw TranslateException(ex, "Cannot list the remote directory", resolved);
             }
 
-            return (IReadOnlyList<RemoteFileInfo>)results;
+            return results;
         }).ConfigureAwait(false);
     }
 
@@ -652,7 +652,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
     public async ValueTask DisposeAsync()
     {
         await DisposeCurrentClientAsync().ConfigureAwait(false);
-        this._gate.Dispose();
+        _gate.Dispose();
     }
 
     private SftpClient BuildClient(ConnectionProfile profile)
@@ -698,7 +698,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
         string serverVersion;
         try
         {
-            serverVersion = this._client?.ConnectionInfo?.ServerVersion ?? string.Empty;
+            serverVersion = _client?.ConnectionInfo?.ServerVersion ?? string.Empty;
         }
         catch
         {
@@ -736,7 +736,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
         try
         {
             await using var payload = new MemoryStream();
-            await _client!.UploadFileAsync(payload, probePath, true, (IProgress<UploadFileProgressReport>?)null, ct).ConfigureAwait(false);
+            await _client!.UploadFileAsync(payload, probePath, true, null, ct).ConfigureAwait(false);
 
             var localWriteTime = DateTime.UtcNow;
             var attributes = await _client.GetAttributesAsync(probePath, ct).ConfigureAwait(false);
@@ -748,8 +748,7 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
             var rawOffset = remoteWriteTime - midpoint;
 
             // An offset beyond a plausible bound (e.g. an unsynchronised server clock) is treated as no usable skew.
-            var measuredOffset = rawOffset.Duration() <= MaxPlausibleOffset ? rawOffset : TimeSpan.Zero;
-            return measuredOffset;
+            return rawOffset.Duration() <= MaxPlausibleOffset ? rawOffset : TimeSpan.Zero;
         }
         catch (OperationCanceledException)
         {
@@ -1026,39 +1025,39 @@ public sealed class SftpRemoteTransport : IRemoteTransport, IAsyncDisposable, IC
     /// <summary>Runs a single SFTP operation under the per-transport gate (SftpClient is not thread-safe).</summary>
     private async Task<T> SerialAsync<T>(CancellationToken ct, Func<Task<T>> action)
     {
-        await this._gate.WaitAsync(ct).ConfigureAwait(false);
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             return await action().ConfigureAwait(false);
         }
         finally
         {
-            this._gate.Release();
+            _gate.Release();
         }
     }
 
     /// <summary>Runs a void SFTP operation under the per-transport gate (SftpClient is not thread-safe).</summary>
     private async Task SerialAsync(CancellationToken ct, Func<Task> action)
     {
-        await this._gate.WaitAsync(ct).ConfigureAwait(false);
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             await action().ConfigureAwait(false);
         }
         finally
         {
-            this._gate.Release();
+            _gate.Release();
         }
     }
 
     /// <summary>Disconnects and disposes the underlying <see cref="SftpClient"/>, ignoring teardown errors.</summary>
     private async Task DisposeCurrentClientAsync()
     {
-        if (this._client is null)
+        if (_client is null)
             return;
 
-        var client = this._client;
-        this._client = null;
+        var client = _client;
+        _client = null;
 
         try
         {

@@ -313,7 +313,7 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 				// A path can be both missing locally and newer remotely. Distinct keeps it from
 				// being downloaded twice and from being counted twice in totalCount.
 				var pullFiles = pullMissing
-					? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Concat(diff.MissingLocal, diff.NewerRemote)))
+					? diff.MissingLocal.Concat(diff.NewerRemote).Distinct().ToList()
 					: [];
 				var pushFiles = pushMissing ? diff.MissingRemote : new List<string>();
 				var newerFiles = pushNewer ? diff.NewerLocal : new List<string>();
@@ -509,7 +509,7 @@ public sealed class BaselineSyncViewModel : ViewModelBase
 		string file,
 		System.Threading.CancellationToken ct) {
 		try {
-			using var timeoutCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+			using var timeoutCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(PerFileTimeoutSeconds));
 			using var linked = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
 			await Core.Transport.PermissionPolicy.ApplyPostUploadAsync(transport, project, file, linked.Token).ConfigureAwait(false);
 		}
